@@ -301,7 +301,7 @@ namespace MimeRex
                 _lblStatus.SetBounds(toolbar.ClientSize.Width - Px(10) - statusW, Px(42), statusW, Px(18));
                 _lblMachine.Width = Math.Max(Px(200), _lblStatus.Left - _lblMachine.Left - Px(12));
             };
-            toolbar.DpiChangedAfterParent += delegate(object s, EventArgs e)
+            EventHandler onDpiChanged = delegate(object s, EventArgs e)
             {
                 int badgeW = _support.PreferredWidth;
                 _support.SetBounds(toolbar.ClientSize.Width - badgeW - Px(8), Px(8), badgeW, Px(28));
@@ -319,6 +319,8 @@ namespace MimeRex
                 _lblStatus.SetBounds(toolbar.ClientSize.Width - Px(10) - statusW, Px(42), statusW, Px(18));
                 _lblMachine.Width = Math.Max(Px(200), _lblStatus.Left - _lblMachine.Left - Px(12));
             };
+            // Mono's Windows Forms has no DpiChangedAfterParent, so it is subscribed only where it exists.
+            typeof(Control).GetEvent("DpiChangedAfterParent")?.AddEventHandler(toolbar, onDpiChanged);
 
             _lblMachine.SetBounds(Px(10), Px(42), Px(700), Px(18));
             _lblMachine.ForeColor = Palette.Ink;

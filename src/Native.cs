@@ -93,6 +93,16 @@ namespace MimeRex
         }
 
         // processorFeature codes for IsProcessorFeaturePresent.
+        public const uint PF_SSE2_INSTRUCTIONS_AVAILABLE = 10;      // PF_XMMI64_INSTRUCTIONS_AVAILABLE
+        public const uint PF_SSE3_INSTRUCTIONS_AVAILABLE = 13;
+        public const uint PF_RDRAND_INSTRUCTIONS_AVAILABLE = 28;
+        public const uint PF_SSSE3_INSTRUCTIONS_AVAILABLE = 36;
+        public const uint PF_SSE4_1_INSTRUCTIONS_AVAILABLE = 37;
+        public const uint PF_SSE4_2_INSTRUCTIONS_AVAILABLE = 38;
+        public const uint PF_AVX_INSTRUCTIONS_AVAILABLE = 39;
+        public const uint PF_AVX2_INSTRUCTIONS_AVAILABLE = 40;
+        public const uint PF_AVX512F_INSTRUCTIONS_AVAILABLE = 41;
+
         public static bool CpuFeature(uint feature)
         {
             try { return IsProcessorFeaturePresent(feature); }

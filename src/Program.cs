@@ -33,7 +33,7 @@ namespace MimeRex
         {
             // The console is detached in a WinExe process - attach to the parent's so a
             // script or CI step can still read the path back. Harmless when there is none.
-            AttachConsole(0xFFFFFFFF);
+            try { AttachConsole(0xFFFFFFFF); } catch { }
             try
             {
                 // The file name is built after the read so it can carry the machine stem and the
