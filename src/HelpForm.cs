@@ -35,18 +35,16 @@ namespace MimeRex
 
             int left = Dpi.Px(16), keyW = Dpi.Px(200), textW = Dpi.Px(360), gap = Dpi.Px(12);
             int y = Dpi.Px(16);
-            using (var bold = new Font(Font, FontStyle.Bold))
+            Font bold = new Font(Font, FontStyle.Bold);
+            foreach (string[] entry in Entries)
             {
-                foreach (string[] entry in Entries)
-                {
-                    // Each description wraps inside its column; the row is as tall as the longer side.
-                    int h = Math.Max(
-                        TextRenderer.MeasureText(entry[0], bold, new Size(keyW, 0), TextFormatFlags.WordBreak).Height,
-                        TextRenderer.MeasureText(entry[1], Font, new Size(textW, 0), TextFormatFlags.WordBreak).Height);
-                    Controls.Add(new Label { Text = entry[0], Font = new Font(Font, FontStyle.Bold), Bounds = new Rectangle(left, y, keyW, h) });
-                    Controls.Add(new Label { Text = entry[1], ForeColor = Palette.Ink, Bounds = new Rectangle(left + keyW + gap, y, textW, h) });
-                    y += h + Dpi.Px(8);
-                }
+                // Each description wraps inside its column; the row is as tall as the longer side.
+                int h = Math.Max(
+                    TextRenderer.MeasureText(entry[0], bold, new Size(keyW, 0), TextFormatFlags.WordBreak).Height,
+                    TextRenderer.MeasureText(entry[1], Font, new Size(textW, 0), TextFormatFlags.WordBreak).Height);
+                Controls.Add(new Label { Text = entry[0], Font = bold, Bounds = new Rectangle(left, y, keyW, h) });
+                Controls.Add(new Label { Text = entry[1], Bounds = new Rectangle(left + keyW + gap, y, textW, h) });
+                y += h + Dpi.Px(8);
             }
 
             Button close = new Button { Text = "Close", DialogResult = DialogResult.OK };

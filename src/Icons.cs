@@ -34,7 +34,7 @@ namespace MimeRex
             ["Problem devices"] = "M12 3 L22 20 L2 20 Z M12 9 L12 14 M12 17 L12 17.5",
         };
 
-        // Any other name (a search, a block) gets a plain rounded-off square.
+        // Any other name (a search, a block) gets a plain square.
         const string Fallback = "M5 5 L19 5 L19 19 L5 19 Z";
 
         static string PathOf(string name) => name != null && Paths.TryGetValue(name, out var d) ? d : Fallback;
