@@ -117,7 +117,9 @@ namespace MimeRex
             InfoRow row = e.Item.Tag as InfoRow;
             if (row != null && (row.Kind == RowKind.Header || row.Wide)) return;    // drawn whole in OnDrawItem
             Color ink = e.Item.Selected ? Color.White : Ink(row);
-            TextRenderer.DrawText(e.Graphics, e.SubItem.Text, Font, Inset(e.Bounds), ink, CellFlags);
+            // The first cell's bounds can span the whole row; its text stays in its own column.
+            Rectangle cell = e.ColumnIndex == 0 ? new Rectangle(e.Bounds.X, e.Bounds.Y, e.Header.Width, e.Bounds.Height) : e.Bounds;
+            TextRenderer.DrawText(e.Graphics, e.SubItem.Text, Font, Inset(cell), ink, CellFlags);
         }
 
         static Color Ink(InfoRow row) => row != null && row.Kind == RowKind.Alarm ? Palette.Critical : Palette.DarkInk;

@@ -87,6 +87,22 @@ namespace MimeRex.Tests
             Assert.DoesNotContain(snap.Problems, p => p.Contains("Invalid namespace"));
         }
 
+        [Fact]
+        public void Windows11ProcessorRuleReadsTheGenerationFromTheName()
+        {
+            Assert.Equal((true, "11th generation Intel Core is supported"), HardwareReader.CpuWin11("11th Gen Intel(R) Core(TM) i7-1165G7 @ 2.80GHz"));
+            Assert.Equal((true, "14th generation Intel Core is supported"), HardwareReader.CpuWin11("Intel(R) Core(TM) i9-14900KF"));
+            Assert.Equal((true, "8th generation Intel Core is supported"), HardwareReader.CpuWin11("Intel(R) Core(TM) i7-8700K CPU @ 3.70GHz"));
+            Assert.False(HardwareReader.CpuWin11("Intel(R) Core(TM) i7-7700HQ").Item1);
+            Assert.Equal((false, "1st generation Intel Core - Windows 11 needs 8th or newer"), HardwareReader.CpuWin11("Intel(R) Core(TM) i3-530 CPU"));
+            Assert.True(HardwareReader.CpuWin11("Intel(R) Core(TM) Ultra 7 155H").Item1);
+            Assert.True(HardwareReader.CpuWin11("Intel(R) Core(TM) 5 120U").Item1);
+            Assert.Equal((true, "AMD Ryzen 2000 series is supported"), HardwareReader.CpuWin11("AMD Ryzen 5 2600 Six-Core Processor"));
+            Assert.False(HardwareReader.CpuWin11("AMD Ryzen 7 1700X Eight-Core Processor").Item1);
+            Assert.True(HardwareReader.CpuWin11("AMD Ryzen Threadripper PRO 3995WX").Item1);
+            Assert.Null(HardwareReader.CpuWin11("Intel(R) Celeron(R) N4020").Item1);
+        }
+
         static string Event(string provider, int id, int level, DateTime utc, string data = null)
             => "<Event xmlns='http://schemas.microsoft.com/win/2004/08/events/event'><System><Provider Name='" + provider + "'/><EventID>" + id
                + "</EventID><Level>" + level + "</Level><TimeCreated SystemTime='" + utc.ToString("o", CultureInfo.InvariantCulture)
