@@ -390,8 +390,10 @@ namespace MimeRex
             LinkLabel sig = new LinkLabel
             {
                 Text = Copyright,
-                Dock = DockStyle.Fill,
-                TextAlign = ContentAlignment.MiddleRight,
+                // Mono's LinkLabel draws and hit-tests only left-aligned text, so it is docked right instead.
+                Dock = DockStyle.Right,
+                AutoSize = true,
+                TextAlign = ContentAlignment.MiddleLeft,
                 Font = f,
                 ForeColor = gray,
                 LinkColor = gray,
