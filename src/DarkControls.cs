@@ -53,8 +53,7 @@ namespace MimeRex
                 textRight -= countW;
             }
             TextRenderer.DrawText(e.Graphics, name, Font, new Rectangle(textX, r.Y, Math.Max(0, textRight - textX), r.Height),
-                selected ? Color.White : Palette.DarkInk,
-                TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
+                selected ? Color.White : Palette.DarkInk, DarkListView.CellFlags);
         }
     }
 
@@ -65,7 +64,8 @@ namespace MimeRex
     /// </summary>
     sealed class DarkListView : ListView
     {
-        const TextFormatFlags CellFlags = TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine
+        // One line of text, cut with an ellipsis: the table's cells, the category names and the find box's hint.
+        internal const TextFormatFlags CellFlags = TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine
                                           | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix;
 
         public DarkListView()
@@ -206,7 +206,7 @@ namespace MimeRex
             if (m.Msg != WM_PAINT || Text.Length > 0 || _cue.Length == 0) return;
             using (Graphics g = CreateGraphics())
                 TextRenderer.DrawText(g, _cue, Font, new Rectangle(Dpi.Px(2), 0, ClientSize.Width - Dpi.Px(2), ClientSize.Height),
-                    Palette.Muted, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
+                    Palette.Muted, DarkListView.CellFlags);
         }
     }
 }
