@@ -672,7 +672,7 @@ namespace MimeRex
             {
                 // Each width is clamped between 70 and the cap, or 900 for the last column. At 96
                 // dpi a measured 40 becomes 70, and a middle column measured at 500 becomes 340.
-                widths[i] = Math.Min(Math.Max(widths[i], Px(70)), i == n - 1 ? Px(900) : first);
+                widths[i] = Math.Min(Math.Max(widths[i], Px(70)), i == n - 1 ? Px(900) : i == 0 ? first : Px(340));
                 used += widths[i];
             }
 
@@ -743,6 +743,13 @@ namespace MimeRex
         void FillTiles(HardwareSnapshot snap)
         {
             _tiles.SuspendLayout();
+            // Clearing only detaches the old labels, so they are disposed and their tooltips dropped.
+            foreach (KeyValuePair<Label, Label> old in _tileLabels)
+            {
+                _tips.SetToolTip(old.Value, null);
+                old.Key.Dispose();
+                old.Value.Dispose();
+            }
             _tiles.Controls.Clear();
             _tiles.ColumnStyles.Clear();
             _tileLabels.Clear();
