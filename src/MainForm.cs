@@ -467,7 +467,7 @@ namespace MimeRex
             // The selection is kept by name, not by index, because a new scan can produce a
             // different set of sections. While a search is active nothing is selected, so the
             // remembered _lastCategory is used instead.
-            string keep = (_cats.SelectedItem as InfoSection) != null ? (_cats.SelectedItem as InfoSection).Name : _lastCategory;
+            string keep = _cats.SelectedItem is InfoSection selected ? selected.Name : _lastCategory;
             _quiet++;
             _cats.ShowCounts = true;
             _cats.BeginUpdate();
@@ -525,13 +525,12 @@ namespace MimeRex
             {
                 // The category is saved before deselecting, so it can be restored once the box is
                 // emptied.
-                _lastCategory = (_cats.SelectedItem as InfoSection) != null ? (_cats.SelectedItem as InfoSection).Name : _lastCategory;
+                _lastCategory = _cats.SelectedItem is InfoSection selected ? selected.Name : _lastCategory;
                 _cats.SelectedIndex = -1;
             }
             else if (!searching && _cats.SelectedIndex < 0 && _cats.Items.Count > 0)
             {
-                int idx = IndexOfCategory(_lastCategory);
-                _cats.SelectedIndex = Math.Max(0, idx);
+                _cats.SelectedIndex = Math.Max(0, IndexOfCategory(_lastCategory));
             }
             _quiet--;
             ShowSelected();
@@ -708,7 +707,7 @@ namespace MimeRex
         // the row's first cell and the rest of its values joined.
         InfoSection BuildSearch(string query)
         {
-            InfoSection out1 = new InfoSection
+            InfoSection results = new InfoSection
             {
                 Name = "Search",
                 Title = "Search results for \"" + query + "\"",
@@ -716,7 +715,7 @@ namespace MimeRex
                 Columns = new[] { "Category", "Item", "Value" },
                 Empty = "Nothing in this machine matches \"" + query + "\".",
             };
-            if (_snap == null) return out1;
+            if (_snap == null) return results;
             foreach (InfoSection section in _snap.Sections)
             {
                 // The Extra block is searched too, and its hits are filed under the parent
@@ -733,11 +732,11 @@ namespace MimeRex
                         // joined, so every hit fits the three search columns.
                         InfoRow hit = InfoRow.Cells(section.Name, row.Cell(0), string.Join("  ·  ", row.Values.Skip(1)));
                         hit.Kind = row.Kind;
-                        out1.Rows.Add(hit);
+                        results.Rows.Add(hit);
                     }
                 }
             }
-            return out1;
+            return results;
         }
 
         void FillTiles(HardwareSnapshot snap)
