@@ -2557,7 +2557,7 @@ namespace MimeRex
             // GB" here but a capped AdapterRAM in WMI.
             if (fromRegistry > 0) return Bytes(fromRegistry);
             uint? ram = U(g, "AdapterRAM");
-            return ram == null || ram == 0 ? "not reported" : Bytes((ulong)ram.Value);
+            return ram == null || ram == 0 ? "not reported" : Bytes(ram);
         }
 
         /// <summary>The display class registry key keeps the real 64-bit size as qwMemorySize.
@@ -2795,10 +2795,9 @@ namespace MimeRex
                 {
                     // A single unnamed module is still clearly single channel. For several
                     // modules, one slot name without a channel letter means no verdict at all.
-                    string blind = modules.Count == 1
+                    return modules.Count == 1
                         ? "single channel - one module; a second one would double the memory bandwidth"
                         : "cannot tell from the slot names";
-                    return blind;
                 }
 
                 char channel = char.ToUpperInvariant(g.Groups[1].Value[0]);
